@@ -1,0 +1,6 @@
+namespace RalroRia.Setup;
+
+public interface IPackageVerifier
+{
+    void Verify(string directory, PackageManifest manifest);
+}
