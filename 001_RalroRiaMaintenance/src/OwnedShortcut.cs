@@ -68,6 +68,10 @@ public sealed partial class OwnedShortcut
         } finally { Marshal.FinalReleaseComObject(link); }
     }
 
+    /// <summary>The shell's link coclass, created as IShellLink.</summary>
+    [ComImport, Guid("00021401-0000-0000-C000-000000000046")]
+    private class ShellLink { }
+
     /// <summary>
     /// The method order must match the native interface. Removing or reordering members, even
     /// unused ones, shifts every later call.

@@ -68,7 +68,7 @@ internal static class Program
                 // its code and leaves the installation in place.
                 int cleanup = Network(layout, sid, true);
                 if (cleanup != 0) return cleanup;
-                installation.Uninstall(deleteData: args.Length == 2);
+                installation.Uninstall(deleteSavedData: args.Length == 2);
                 return 0;
             }
             return 10;
