@@ -1,3 +1,5 @@
+using System.Reflection;
+using System.Runtime.InteropServices;
 using Microsoft.Win32;
 using RalroRia.Core;
 
@@ -54,7 +56,7 @@ public sealed class DesktopTests : IDisposable
     }
 
     [Fact]
-    public void PauseButtonPausesAndResumes()
+    public void PauseButtonPausesAndResumesAndTheTrayOpensAndQuits()
     {
         AppText.Select("en");
         var form = new MainForm([], host, true, new TestTextScale());
@@ -69,7 +71,12 @@ public sealed class DesktopTests : IDisposable
         pause.PerformClick();
         Assert.False(host.Paused);
         Assert.Equal("Pause", pause.Text);
-        form.Quit();
+        form.Close();
+        Assert.False(form.Visible);
+        var tray = (NotifyIcon)typeof(MainForm).GetField("tray", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(form)!;
+        tray.ContextMenuStrip.Items[0].PerformClick();
+        Assert.True(form.Visible);
+        tray.ContextMenuStrip.Items[1].PerformClick();
         Assert.True(form.IsDisposed);
     }
 
@@ -123,6 +130,31 @@ public sealed class DesktopTests : IDisposable
         var lines = File.ReadAllLines(trace).Select(line => line.Split([' '], 2)).ToArray();
         Assert.All(lines, line => Assert.True(long.TryParse(line[0], out _)));
         Assert.Equal(new[] { "form-shown", "server-listening 4242", "transport refused: proof" }, lines.Select(line => line[1]));
+    }
+
+    [DllImport("user32.dll")] private static extern short GetAsyncKeyState(int key);
+    private static bool LeftHeld() => (GetAsyncKeyState(1) & 0x8000) != 0;
+
+    [Fact]
+    public void WindowsInputReleasesHeldButtonsThroughTheQueue()
+    {
+        var input = new WindowsInput();
+        Assert.True(input.CanControl);
+        input.Button("left", true);
+        Assert.True(LeftHeld());
+        Assert.Throws<KeyNotFoundException>(() => input.Key("f13"));
+        using (var queued = new QueuedInputSink(input))
+        {
+            queued.Button("thumb", true);
+            queued.Text("a\r\n");
+            queued.ReleaseAll();
+        }
+        Assert.False(LeftHeld());
+        var failing = new RecordingSink { FailRelease = true };
+        using var queue = new QueuedInputSink(failing);
+        queue.Move(1, 2);
+        Assert.Throws<InvalidOperationException>(() => queue.ReleaseAll());
+        Assert.Equal(new[] { "move 1 2" }, failing.Calls);
     }
 
     private sealed class TestTextScale : ITextScaleSource
