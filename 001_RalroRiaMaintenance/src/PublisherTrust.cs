@@ -39,7 +39,7 @@ public sealed class PublisherTrust : IPackageVerifier
         // frees that copy before FreeHGlobal frees the block.
         var file = new TrustFile { Size = (uint)Marshal.SizeOf<TrustFile>(), Path = path };
         IntPtr filePtr = Marshal.AllocHGlobal(Marshal.SizeOf<TrustFile>());
-        var data = new TrustData { Size = (uint)Marshal.SizeOf<TrustData>(), UIChoice = 2, UnionChoice = 1, File = filePtr, ProviderFlags = 4112, StateAction = 1 };
+        var data = new TrustData { Size = (uint)Marshal.SizeOf<TrustData>(), UIChoice = 2, UnionChoice = 1, File = filePtr, RevocationChecks = 1, ProviderFlags = 128, StateAction = 1 };
         try {
             Marshal.StructureToPtr(file, filePtr, false);
             // Any nonzero result rejects the file. The state data kept by this call is needed

@@ -21,8 +21,9 @@ internal sealed class AcceptanceProbe : Form
             var commandPath = Path.Combine(directory, "probe-command.json");
             if (File.Exists(commandPath)) try
             {
-                using var command = JsonDocument.Parse(File.ReadAllText(commandPath));
+                var text = File.ReadAllText(commandPath);
                 File.Delete(commandPath);
+                using var command = JsonDocument.Parse(text);
                 switch (command.RootElement.GetProperty("operation").GetString())
                 {
                     case "focus": Activate(); editor.Focus(); break;
@@ -30,7 +31,7 @@ internal sealed class AcceptanceProbe : Form
                     case "finish": Close(); return;
                 }
             }
-            catch (IOException) { }
+            catch (Exception e) when (e is IOException or JsonException or KeyNotFoundException or InvalidOperationException) { }
             complete |= editor.Text == Expected + "\r\n";
             Save();
         };

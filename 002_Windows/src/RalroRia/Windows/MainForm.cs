@@ -323,8 +323,9 @@ internal sealed class MainForm : Form
             {
                 try
                 {
-                    using var command = JsonDocument.Parse(File.ReadAllText(commandFile));
+                    var text = File.ReadAllText(commandFile);
                     File.Delete(commandFile);
+                    using var command = JsonDocument.Parse(text);
                     switch (command.RootElement.GetProperty("operation").GetString())
                     {
                     case "newInvitation":
@@ -341,7 +342,7 @@ internal sealed class MainForm : Form
                         return;
                     }
                 }
-                catch (IOException) { }
+                catch (Exception e) when (e is IOException or JsonException or KeyNotFoundException or InvalidOperationException) { }
             }
         }
         status.Text = host.InputFaulted ? AppText.Get("inputReleaseFailed") : host.Paused ? AppText.Get(desktopBlocked ? "desktopBlocked" : "paused") : host.ConnectedCount > 0 ? AppText.Get("connected", host.ConnectedCount) : AppText.Get("ready");
