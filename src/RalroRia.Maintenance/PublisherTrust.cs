@@ -60,8 +60,8 @@ public sealed class PublisherTrust : IPackageVerifier
                 throw new InvalidDataException("Invalid publisher certificate");
             byte[] encoded = new byte[checked((int)context.Length)];
             Marshal.Copy(context.Encoded, encoded, 0, encoded.Length);
-            using var issuer = X509CertificateLoader.LoadCertificate(encoded);
-            if (!string.Equals(issuer.Thumbprint, Thumbprint, StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("Publisher mismatch");
+            using var publisher = X509CertificateLoader.LoadCertificate(encoded);
+            if (!string.Equals(publisher.Thumbprint, Thumbprint, StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("Publisher mismatch");
         }
         finally {
             // This runs even after a throw, so the state held by the first WinVerifyTrust call is

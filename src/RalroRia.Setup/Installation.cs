@@ -73,15 +73,15 @@ public sealed class Installation(InstallLayout layout, IInstallationRegistry reg
         GuardPath(Root);
         GuardPath(layout.DataDirectory);
         Directory.CreateDirectory(Root);
-        var lock_ = Path.Combine(Root, LockName);
-        GuardPath(lock_);
-        using var hold = new FileStream(lock_, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
+        var lockPath = Path.Combine(Root, LockName);
+        GuardPath(lockPath);
+        using var hold = new FileStream(lockPath, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
         try
         {
             Recover();
             action();
         }
-        finally { hold.Dispose(); File.Delete(lock_); if (!Directory.EnumerateFileSystemEntries(Root).Any()) Directory.Delete(Root); }
+        finally { hold.Dispose(); File.Delete(lockPath); if (!Directory.EnumerateFileSystemEntries(Root).Any()) Directory.Delete(Root); }
     }
 
     public void Install(string payloadDirectory)
