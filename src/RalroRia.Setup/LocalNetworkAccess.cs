@@ -6,12 +6,10 @@ namespace RalroRia.Setup;
 public sealed class LocalNetworkAccess(INetworkPolicy policy, string executable, string ownerSid)
 {
     public IReadOnlyList<NetworkRule> Expected { get {
-        string sid = ownerSid;
+        if (!ownerSid.StartsWith("S-1-", StringComparison.Ordinal) || ownerSid.Length > 128 || ownerSid.Any(c => !char.IsAsciiDigit(c) && c != '-' && c != 'S')) throw new InvalidDataException("Invalid Windows owner identity");
 
-        if (!sid.StartsWith("S-1-", StringComparison.Ordinal) || sid.Length > 128 || sid.Any(c => !char.IsAsciiDigit(c) && c != '-' && c != 'S')) throw new InvalidDataException("Invalid Windows owner identity");
-
-        string hash = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(sid))).Substring(0, 16);
-        string owner = "org.ralroriaapp.windows:" + sid;
+        string hash = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(ownerSid))).Substring(0, 16);
+        string owner = "org.ralroriaapp.windows:" + ownerSid;
 
         return new[] {
             new NetworkRule("RalroRia-" + hash + "-TCP", owner, executable, 6, 1, 1, 7, "LocalSubnet", false, true),

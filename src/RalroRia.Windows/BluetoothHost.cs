@@ -203,7 +203,7 @@ internal sealed class BluetoothHost : IDisposable
                 while (offset < b.Length)
                 {
                     token.ThrowIfCancellationRequested();
-                    var size = Math.Min((int)client.MaxNotificationSize, b.Length - offset);
+                    var size = Math.Min(client.MaxNotificationSize, b.Length - offset);
                     if (size <= 0) throw new IOException("BLE notification unavailable");
                     using var writer = new DataWriter();
                     writer.WriteBytes(b.Slice(offset, size).ToArray());

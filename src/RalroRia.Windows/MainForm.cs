@@ -165,8 +165,8 @@ internal sealed class MainForm : Form
         textScale = new(this, textScaleSource ?? SystemTextScaleSource.Create(), factor =>
         {
             var body = new Font("Segoe UI", (float)(10.0 * factor));
-            var heading = new Font("Segoe UI", (float)((25.0 * (1.0 + 0.35 * (factor - 1.0)))), FontStyle.Bold);
-            if (!Font.Equals(body)) { var previousBody = bodyFont; bodyFont = body; Font = bodyFont; tray.ContextMenuStrip.Font = bodyFont; previousBody.Dispose(); }
+            var heading = new Font("Segoe UI", (float)(25.0 * (1.0 + 0.35 * (factor - 1.0))), FontStyle.Bold);
+            if (!Font.Equals(body)) { var previousBody = bodyFont; bodyFont = body; Font = bodyFont; previousBody.Dispose(); }
             else body.Dispose();
             if (!title.Font.Equals(heading)) { var previousHeading = headingFont; headingFont = heading; title.Font = headingFont; previousHeading.Dispose(); }
             else heading.Dispose();
