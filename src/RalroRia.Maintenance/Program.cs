@@ -52,7 +52,7 @@ internal static class Program
                 // carry a different product version.
                 string directory = Path.GetFullPath(args[1]); Installation.GuardPath(directory);
                 string version = FileVersionInfo.GetVersionInfo(Environment.ProcessPath!).ProductVersion ?? throw new InvalidDataException("Version missing");
-                var manifest = new PackageManifest("org.ralroriaapp.windows", version, Installation.PackageFiles.ToDictionary(name => name, name => Installation.Hash(Path.Combine(directory, name))));
+                var manifest = new PackageManifest(Installation.Product, version, Installation.PackageFiles.ToDictionary(name => name, name => Installation.Hash(Path.Combine(directory, name))));
                 new PublisherTrust().Verify(directory, manifest);
                 File.WriteAllText(Path.Combine(directory, "package.json"), System.Text.Json.JsonSerializer.Serialize(manifest));
                 return 0;
@@ -122,7 +122,7 @@ internal static class Program
         // The folder's owner must be exactly the SID the caller passed.
         if (!string.Equals(new DirectoryInfo(root).GetAccessControl().GetOwner(typeof(SecurityIdentifier))?.Value, sid, StringComparison.Ordinal)) return 21;
         var package = Installation.ReadPackage(Path.Combine(root, ".ralroria-install.json"));
-        if (package.Product != "org.ralroriaapp.windows") return 21;
+        if (package.Product != Installation.Product) return 21;
         string target = Path.Combine(root, "RalroRia.exe"); PublisherTrust.VerifyFile(target);
         // The executable must be publisher-signed and also match the hash in the install record
         // before any rule names it.

@@ -36,7 +36,7 @@ public sealed class UserRegistration : IInstallationRegistry
             if (state is not string json || json.Length > 8192) throw new InvalidDataException("Invalid uninstall registration");
             try {
                 var registration = JsonSerializer.Deserialize<Registration>(json);
-                if (registration is null || registration.Product != "org.ralroriaapp.windows") throw new InvalidDataException("Foreign uninstall registration");
+                if (registration is null || registration.Product != Installation.Product) throw new InvalidDataException("Foreign uninstall registration");
                 return registration;
             } catch (JsonException x) { throw new InvalidDataException("Invalid uninstall registration", x); }
         }
@@ -45,7 +45,7 @@ public sealed class UserRegistration : IInstallationRegistry
         // must still name our product, location and version, or it is treated as foreign.
         if (product is null && Values.All(name => key.GetValue(name) is null)) return null;
         string? directory = key.GetValue("InstallLocation") as string, version = key.GetValue("DisplayVersion") as string;
-        if (product != "org.ralroriaapp.windows" || directory is null || version is null) throw new InvalidDataException("Foreign uninstall registration");
+        if (product != Installation.Product || directory is null || version is null) throw new InvalidDataException("Foreign uninstall registration");
         return new Registration(product, version, directory);
     }
 
@@ -62,7 +62,7 @@ public sealed class UserRegistration : IInstallationRegistry
         key.SetValue("RalroRiaState", JsonSerializer.Serialize(registration));
         // Invoked between the state value and the visible values.
         AfterStateWrite?.Invoke();
-        key.SetValue("RalroRiaProduct", "org.ralroriaapp.windows");
+        key.SetValue("RalroRiaProduct", Installation.Product);
         key.SetValue("DisplayName", "RalroRia");
         key.SetValue("DisplayVersion", registration.Version);
         key.SetValue("InstallLocation", registration.Directory);

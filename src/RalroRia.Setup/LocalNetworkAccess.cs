@@ -9,7 +9,7 @@ public sealed class LocalNetworkAccess(INetworkPolicy policy, string executable,
         if (!ownerSid.StartsWith("S-1-", StringComparison.Ordinal) || ownerSid.Length > 128 || ownerSid.Any(c => !char.IsAsciiDigit(c) && c != '-' && c != 'S')) throw new InvalidDataException("Invalid Windows owner identity");
 
         string hash = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(ownerSid))).Substring(0, 16);
-        string owner = "org.ralroriaapp.windows:" + ownerSid;
+        string owner = Installation.Product + ":" + ownerSid;
 
         return new[] {
             new NetworkRule("RalroRia-" + hash + "-TCP", owner, executable, 6, 1, 1, 7, "LocalSubnet", false, true),
